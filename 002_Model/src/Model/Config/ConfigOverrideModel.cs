@@ -1,0 +1,91 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+using App.Model.Proxy;
+
+namespace App.Model.Config
+{
+    public class ConfigOverrideDataModel
+    {
+        public string? Type { get; set; }
+
+        public string? Value { get; set; }
+    }
+
+    public class ConfigOverrideHeaderModel
+    {
+        public string? Key { get; set; }
+
+        public string? Value { get; set; }
+
+        public ConfigOverrideHeaderModel()
+        {
+        }
+
+        public ConfigOverrideHeaderModel(string key, string value)
+        {
+            Key = key;
+            Value = value;
+        }
+    }
+
+    public class ConfigOverrideModel
+    {
+        public string Id { get; set; } = Guid.NewGuid().ToString();
+
+        public string Method { get; set; } = "GET";
+
+        public PathModel Path { get; set; } = new PathModel();
+
+        public string? Type { get; set; } = "unknown";
+
+        public string Value { get; set; } = "";
+
+        public IEnumerable<ConfigOverrideHeaderModel>? Headers { get; set; } = Array.Empty<ConfigOverrideHeaderModel>();
+
+        public IEnumerable<ConfigOverrideDataModel>? Data { get; set; } = Array.Empty<ConfigOverrideDataModel>();
+
+        [JsonIgnore]
+        [YamlDotNet.Serialization.YamlIgnore]
+        public string? GroupName { get; set; }
+
+        public ConfigOverrideModel? IsMatch(string method, PathModel path)
+        {
+            if (Method != method.ToUpper())
+            {
+                return null;
+            }
+
+            var result = Path.Contains(path);
+            if (result != null)
+            {
+                var value = new ConfigOverrideModel
+                {
+                    Method = Method,
+                    Path = Path,
+                    Type = Type,
+                    Value = Value,
+                    Data = Data,
+                    Headers = Headers,
+                    GroupName = GroupName
+                };
+
+                if (result.UrlParams.Count != 0)
+                {
+                    var i = 0;
+                    foreach (var p in result.UrlParams)
+                    {
+                        var name = $"${i}";
+
+                        value.Value = value.Value.Replace(name, p);
+
+                        i++;
+                    }
+                }
+
+                return value;
+            }
+
+            return null;
+        }
+    }
+}
