@@ -5,7 +5,6 @@ using App.Model.WebSockets;
 using App.Service;
 using App.Service.Abstract;
 using Microsoft.AspNetCore.Http;
-using Core;
 using App.Service.System;
 
 namespace App.Service
@@ -44,7 +43,7 @@ namespace App.Service
         
         public static MessageModel EmitUrlsContentChange(IEnumerable<string> urls)
         {
-            return Emit(new MessageModel(MessageTypeEnum.FRONTEND_URL_CONTENT_CHANGE, urls)
+            return Emit(new MessageModel(MessageTypeEnum.UrlsContentChanged, urls)
             {
                 WatchedUrls = urls.ToList()
             });
@@ -52,12 +51,12 @@ namespace App.Service
 
         public static MessageModel EmitProcessListChanged()
         {
-            return Emit(new MessageModel(MessageTypeEnum.FILE_SYSTEM, new { Message = "Process list has changed" }));
+            return Emit(new MessageModel(MessageTypeEnum.ProcessListChanged, new { Message = "Process list has changed" }));
         }
 
         public static MessageModel EmitActiveGroupsChanged(List<string> activeGroupIds)
         {
-            return Emit(new MessageModel(MessageTypeEnum.ACTIVE_GROUPS_CHANGED, new { ActiveGroupIds = activeGroupIds }));
+            return Emit(new MessageModel(MessageTypeEnum.ActiveGroupsChanged, new { ActiveGroupIds = activeGroupIds }));
         }
 
         private async Task ReadMessage(HttpContext context)
@@ -147,13 +146,13 @@ namespace App.Service
             IEnumerable<MessageModel> response = Array.Empty<MessageModel>();
             switch (message.Type)
             {
-                case MessageTypeEnum.UPDATE_SCRIPT_LIST:
+                case MessageTypeEnum.UpdateScriptList:
                     response = await ParseUpdateScriptList(message);
                     break;
-                case MessageTypeEnum.UPDATE_WATCHED_PIDS:
+                case MessageTypeEnum.UpdateWatchedPids:
                     response = await ParseUpdateWatchedPids(message);
                     break;
-                case MessageTypeEnum.UPDATE_APPS:
+                case MessageTypeEnum.AppList:
                     response = [
                         message
                     ];
@@ -179,8 +178,8 @@ namespace App.Service
             }
             var messageModel = new MessageModel
             {
-                Type = MessageTypeEnum.UPDATE_WATCHED_PIDS,
-                ConnectionType = MessageConnectionTypeEnum.RESPONSE,
+                Type = MessageTypeEnum.UpdateWatchedPids,
+                ConnectionType = MessageConnectionTypeEnum.Response,
                 Data = JsonSerializer.Serialize(new { Success = true, Message = "Watched PIDs updated successfully" })
             };
             var messages = new List<MessageModel> { messageModel  };
@@ -205,7 +204,7 @@ namespace App.Service
                 shouldSendMessage = true;
             }
 
-            if (message.Type == MessageTypeEnum.UPDATE_APPS)
+            if (message.Type == MessageTypeEnum.AppList)
             {
                 shouldSendMessage = true;
             }

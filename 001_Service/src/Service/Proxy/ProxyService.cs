@@ -248,7 +248,7 @@ namespace App.Service.Proxy
                 var theOverride = GetOverride(method, path);
                 if (theOverride != null)
                 {
-                    FileContentChangeWatcher.RegisterUrl(path.ToString(), isCustomUrl: true);
+                    FileContentChangeWatcher.RegisterUrl(path.ToString(), isLocal: true);
                     response.Merge(await ApplyOverride(theOverride, path));
 
                     this.LogProxyRequest(path.ToString(), theOverride);
@@ -257,7 +257,7 @@ namespace App.Service.Proxy
                 }
             }
 
-            FileContentChangeWatcher.RegisterUrl(path.ToString(), isCustomUrl: false);
+            FileContentChangeWatcher.RegisterUrl(path.ToString(), isLocal: false);
 
             var url = path;
 
@@ -486,7 +486,7 @@ namespace App.Service.Proxy
             }
 
             ByteArray = await httpResponse.Content.ReadAsByteArrayAsync();
-            var response = new ProxyResponse(ByteArray, StatusCode: (int)httpResponse.StatusCode)
+            var response = new ProxyResponse(ByteArray, statusCode: (int)httpResponse.StatusCode)
             {
                 IsFile = true,
             };
@@ -861,7 +861,7 @@ namespace App.Service.Proxy
             var userConfigDir = _commandLineService.GetUserConfigDirectory();
 
             // Find the base configuration file
-            var executingPath = System.IO.Directory.GetCurrentDirectory();
+            var executingPath = Directory.GetCurrentDirectory();
             var fileName = Path.Combine(executingPath, configFile);
             while (!File.Exists(fileName))
             {
@@ -1154,7 +1154,7 @@ namespace App.Service.Proxy
                     }
                     break;
                 case "FILE":
-                    var rootPath = System.IO.Directory.GetCurrentDirectory();
+                    var rootPath = Directory.GetCurrentDirectory();
                     filePath = _fileSystemService.FindFile(rootPath, value);
                     if (filePath != null)
                     {
@@ -1194,7 +1194,7 @@ namespace App.Service.Proxy
                                 }
                                 break;
                             case "FILE":
-                                filePath = _fileSystemService.FindFile(System.IO.Directory.GetCurrentDirectory(), GetCurrentValue(data.Value));
+                                filePath = _fileSystemService.FindFile(Directory.GetCurrentDirectory(), GetCurrentValue(data.Value));
                                 if (filePath == null)
                                 {
                                     continue;

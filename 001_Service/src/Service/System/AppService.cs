@@ -1,7 +1,6 @@
 using App.Model;
 using App.Model.WebSockets;
 using App.Model.Config;
-using Core;
 
 namespace App.Service.System
 {

@@ -9,7 +9,6 @@ using App.Model.Config;
 using App.Model.WebSockets;
 using App.Model.System;
 using App.Service.Proxy;
-using App.Service.WebSockets;
 
 namespace App.Service.System;
 
@@ -107,10 +106,10 @@ public class ProcessManager
             if (!string.IsNullOrEmpty(e.Data))
             {
                 // Cache the output
-                outputCache.AddOutput(e.Data, OutputType.Stdout);
+                outputCache.AddOutput(e.Data, OutputType.StandardOutput);
                 
                 // Send via WebSocket
-                SendOutputViaWebSocket(process.Id, e.Data, OutputType.Stdout);
+                SendOutputViaWebSocket(process.Id, e.Data, OutputType.StandardOutput);
                 
                 if (!_commandLineService.IsAppsOutputDisabled)
                 {
@@ -124,10 +123,10 @@ public class ProcessManager
             if (!string.IsNullOrEmpty(e.Data))
             {
                 // Cache the error output
-                outputCache.AddOutput(e.Data, OutputType.Stderr);
+                outputCache.AddOutput(e.Data, OutputType.StandardError);
                 
                 // Send via WebSocket
-                SendOutputViaWebSocket(process.Id, e.Data, OutputType.Stderr);
+                SendOutputViaWebSocket(process.Id, e.Data, OutputType.StandardError);
                 
                 if (!_commandLineService.IsAppsOutputDisabled)
                 {
@@ -172,8 +171,8 @@ public class ProcessManager
                     : "Error reading process output: " + ex.Message;
                     
                 // Send error directly via WebSocket
-                 outputCache.AddOutput(errorMessage, OutputType.Stderr);
-                 SendOutputViaWebSocket(process.Id, errorMessage, OutputType.Stderr);
+                 outputCache.AddOutput(errorMessage, OutputType.StandardError);
+                 SendOutputViaWebSocket(process.Id, errorMessage, OutputType.StandardError);
             }
         });
 
@@ -339,7 +338,7 @@ public class ProcessManager
 
         var webSocketMessage = new MessageModel
         {
-            Type = MessageTypeEnum.appOutput,
+            Type = MessageTypeEnum.AppOutput,
             // Send to all clients watching this PID
             WatchedPids = [pid]
         };
@@ -369,7 +368,7 @@ public class ProcessManager
 
                 var webSocketMessage = new MessageModel
                 {
-                    Type = MessageTypeEnum.appOutput,
+                    Type = MessageTypeEnum.AppOutput,
                     WatchedPids = [pid]
                 };
                 webSocketMessage.SetData(message);

@@ -1,0 +1,9 @@
+namespace App.Core.Enums
+{
+    public enum GroupStateEnum
+    {
+        Disabled,
+        Enabled,
+        RelatedProcess
+    }
+}
