@@ -1,4 +1,5 @@
 using App.Model.Proxy;
+using Microsoft.AspNetCore.Diagnostics;
 using App.Service;
 using App.Service.Watcher;
 
@@ -22,6 +23,13 @@ internal class Program
             builder.Services.AddScoped<App.Service.Proxy.ProxyService>();
             
             var app = builder.Build();
+
+            // A service's refusal reaches the caller as an error status with its message
+            app.UseExceptionHandler(errorApp => errorApp.Run(async context =>
+            {
+                var error = context.Features.Get<IExceptionHandlerFeature>()?.Error;
+                await context.Response.WriteAsync(error?.Message ?? string.Empty);
+            }));
 
             app.UseWebSockets();
 
