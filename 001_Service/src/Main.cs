@@ -11,7 +11,9 @@ internal class Program
 
             builder.Services.AddControllers()
                 .AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new PathModelJsonConverter()));
-            builder.Services.AddHttpClient("ProxyClient");
+            // Redirects and cookies are the browser's: the proxy hands them on
+            builder.Services.AddHttpClient("ProxyClient")
+                .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
 
             // Add WebSocketService as a singleton
             builder.Services.AddSingleton<App.Service.System.FileSystemService>();

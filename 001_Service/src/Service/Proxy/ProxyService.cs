@@ -494,6 +494,8 @@ namespace App.Service.Proxy
             {
                 response.AddHeader(header.Key, header.Value.ToArray());
             }
+            // ProxyResult writes the body whole, with its Content-Length
+            httpResponse.Headers.Remove("Transfer-Encoding");
             foreach (var header in httpResponse.Headers)
             {
                 response.AddHeader(header.Key, header.Value.ToArray());
