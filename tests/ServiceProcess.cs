@@ -34,7 +34,7 @@ public sealed class ServiceProcess : IDisposable
             RedirectStandardError = true,
         };
         startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, assembly));
-        foreach (var arg in args.Append("--urls").Append(Url))
+        foreach (var arg in args.Prepend(Url).Prepend("--urls"))
         {
             startInfo.ArgumentList.Add(arg);
         }
@@ -51,7 +51,7 @@ public sealed class ServiceProcess : IDisposable
         _process.BeginErrorReadLine();
         Client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromSeconds(30) };
 
-        WaitUntil(() => Output.Contains("Now listening on"), $"{assembly} did not start:\n{Output}");
+        WaitUntil(() => Output.Contains("Now listening on: " + Url), $"{assembly} did not start:\n{Output}");
     }
 
     /// <summary>Starts 001_Service in a new folder holding data/configuration.yml; SOURCE_ROOT and HOME point at that folder.</summary>

@@ -36,8 +36,9 @@ public class StartTests
     public async Task ServiceStartsWithShippedConfiguration()
     {
         var shipped = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "../../../../001_Service/data/configuration.yml"));
-        using var service = ServiceProcess.StartService(shipped, "--portable", "--disable-apps-output");
+        using var service = ServiceProcess.StartService(shipped);
 
         Assert.Contains("Now listening on: " + service.Url, service.Output);
+        Assert.Contains("\"host\":\"http://localhost:4200/\"", await service.Client.GetStringAsync("/proxy-settings-panel/api/config"));
     }
 }

@@ -66,7 +66,7 @@ namespace App.Service.Proxy
 
         public async Task<VersionModel> GetLatestVersion()
         {
-            string tagUrl = "https://releases.example/release/version.json";
+            string tagUrl = Environment.GetEnvironmentVariable("LATEST_VERSION_URL") ?? "https://releases.example/release/version.json";
 
             var tagResponse = await _httpClient.GetAsync(tagUrl);
             var tagContents = await tagResponse.Content.ReadAsStringAsync();
@@ -852,7 +852,7 @@ namespace App.Service.Proxy
 
             Configuration.LastChange = DateTime.UtcNow;
 
-            await _fileSystemService.WriteYaml(fileName, Configuration);
+            await _fileSystemService.WriteYaml(fileName, Configuration, checkExists: false);
 
             return Configuration;
         }
