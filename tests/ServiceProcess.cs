@@ -54,7 +54,10 @@ public sealed class ServiceProcess : IDisposable
         WaitUntil(() => Output.Contains("Now listening on: " + Url), $"{assembly} did not start:\n{Output}");
     }
 
-    /// <summary>Starts 001_Service in a new folder holding data/configuration.yml; SOURCE_ROOT and HOME point at that folder.</summary>
+    /// <summary>
+    /// Starts 001_Service in a new folder holding data/configuration.yml; SOURCE_ROOT and HOME point at that folder,
+    /// and its bin/ is on PATH.
+    /// </summary>
     public static ServiceProcess StartService(string configuration, params string[] args)
     {
         return StartService(configuration, new Dictionary<string, string>(), args);
@@ -67,6 +70,7 @@ public sealed class ServiceProcess : IDisposable
         File.WriteAllText(Path.Combine(root, "data", "configuration.yml"), configuration);
         environment.TryAdd("SOURCE_ROOT", root);
         environment["HOME"] = root;
+        environment["PATH"] = Path.Combine(root, "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
         return new ServiceProcess("Service.dll", root, environment, args);
     }
 

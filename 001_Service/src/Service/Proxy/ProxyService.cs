@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using App.Core.Enums;
 using App.Core.Exceptions;
 using App.Core.Extensions;
 using App.Model.Config;
@@ -31,6 +32,8 @@ namespace App.Service.Proxy
         private readonly FileSystemService _fileSystemService;
         private readonly HttpClient _httpClient;
         private readonly CommandLineService _commandLineService;
+        private readonly ProcessManager _processManager;
+        private readonly GroupTrackingService _groupTrackingService;
         private string LocalHost { get; set; } = string.Empty;
         private string RemoteHost { get; set; } = string.Empty;
 
@@ -49,11 +52,14 @@ namespace App.Service.Proxy
             { "Accept-Encoding", "identity" },
         };
 
-        public ProxyService(FileSystemService fileSystemService, IHttpClientFactory httpClientFactory, CommandLineService commandLineService)
+        public ProxyService(FileSystemService fileSystemService, IHttpClientFactory httpClientFactory, CommandLineService commandLineService,
+            ProcessManager processManager, GroupTrackingService groupTrackingService)
         {
             _fileSystemService = fileSystemService;
             _httpClient = httpClientFactory.CreateClient("ProxyClient");
             _commandLineService = commandLineService;
+            _processManager = processManager;
+            _groupTrackingService = groupTrackingService;
 
             Init(_configFilePath);
         }
@@ -178,6 +184,17 @@ namespace App.Service.Proxy
 
             if (this.Config.Groups != null)
             {
+                // A group in state RelatedProcess applies while its related app runs
+                var relatedGroups = this.Config.Groups.Where(g => g.State == GroupStateEnum.RelatedProcess).ToList();
+                if (relatedGroups.Count > 0)
+                {
+                    var apps = _processManager.GetRunningApps(this.Config.Apps);
+                    foreach (var group in relatedGroups)
+                    {
+                        group.RelatedProcessRunning = _groupTrackingService.ShouldGroupBeActive(group, apps);
+                    }
+                }
+
                 foreach (var group in this.Config.Groups.Where(g => g.Enabled))
                 {
                     foreach (var ro in group.Overrides)

@@ -35,7 +35,7 @@ public class GroupTrackingService
     /// <param name="group">组配置</param>
     /// <param name="apps">应用配置列表</param>
     /// <returns>是否应该激活此组</returns>
-    private bool ShouldGroupBeActive(ConfigGroupModel group, IEnumerable<ConfigAppModel> apps)
+    public bool ShouldGroupBeActive(ConfigGroupModel group, IEnumerable<ConfigAppModel> apps)
     {
         // 检查此组内是否有正在运行的应用
         foreach (var app in apps)
