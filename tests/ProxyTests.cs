@@ -95,7 +95,7 @@ public class ProxyTests
               {id: content, path: /content, type: CONTENT, value: 'root ${SOURCE_ROOT}', headers: [{key: Content-Type, value: text/plain}], data: [{type: HEADER, value: 'X-From: data'}]},
               {id: file, path: '~/static/(.+)', type: FILE, value: 'static-files/$1'},
               {id: url, path: /url, type: URL, value: 'URL_OTHER'},
-              {id: inject, path: /page, type: INJECT, data: [{type: head-end, value: '<script>s</script>'}, {type: body-start, value: '<b>top</b>'}, {type: end, value: '<!--end-->'}]},
+              {id: inject, path: /page, type: INJECT, data: [{type: head-end, value: '<script>s</script>'}, {type: body-start, value: '<b>top</b>'}, {type: end, value: '<!--end-->'}, {type: HEADER, value: 'X-Injected: yes'}]},
               {id: json, path: /merged.json, type: MERGE, value: JSON, data: [{type: URL, value: /a.json}, {type: FILE, value: b.json}, {type: CONTENT, value: '{"nested":{"y":3},"c":[1]}'}]},
               {id: text, path: /merged.txt, type: MERGE, value: TEXT, data: [{type: CONTENT, value: one}, {type: FILE, value: b.json}]}
             ]
@@ -111,8 +111,10 @@ public class ProxyTests
 
         Assert.Equal("body{}", await service.Client.GetStringAsync("/static/app.css"));
         Assert.Equal("from other", await service.Client.GetStringAsync("/url"));
+        var page = await service.Client.GetAsync("/page");
         Assert.Equal("<html><head><title>t</title><script>s</script></head><body><b>top</b><p>page</p></body></html><!--end-->",
-            await service.Client.GetStringAsync("/page"));
+            await page.Content.ReadAsStringAsync());
+        Assert.Equal("yes", page.Headers.GetValues("X-Injected").Single());
 
         var merged = System.Text.Json.Nodes.JsonNode.Parse(await service.Client.GetStringAsync("/merged.json"))!;
         Assert.Equal("""{"a":1,"nested":{"x":2,"y":3},"b":2,"c":[1]}""", merged.ToJsonString());

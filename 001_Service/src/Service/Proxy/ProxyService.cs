@@ -1168,6 +1168,10 @@ namespace App.Service.Proxy
                             case "end":
                                 newValue = result.GetContent();
                                 break;
+
+                            // Added as a header after the loop
+                            case "HEADER":
+                                continue;
                         }
                         result.SetContent(newValue + overrideData.Value + originalContent);
                     }
