@@ -18,7 +18,7 @@ internal class Program
             // Add WebSocketService as a singleton
             builder.Services.AddSingleton<App.Service.System.FileSystemService>();
             builder.Services.AddSingleton<App.Service.System.ProcessManager>();
-            builder.Services.AddSingleton<App.Service.WebSocketService>();
+            builder.Services.AddTransient<App.Service.WebSocketService>(); // one per connection
             builder.Services.AddSingleton(new App.Service.System.CommandLineService(args));
             builder.Services.AddSingleton<App.Service.System.GroupTrackingService>();
             builder.Services.AddSingleton<App.Service.System.AppService>();

@@ -204,7 +204,7 @@ namespace App.Service
                 shouldSendMessage = true;
             }
 
-            if (message.Type == MessageTypeEnum.AppList)
+            if (message.Type is MessageTypeEnum.AppList or MessageTypeEnum.ProcessListChanged or MessageTypeEnum.ActiveGroupsChanged)
             {
                 shouldSendMessage = true;
             }
