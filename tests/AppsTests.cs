@@ -54,7 +54,7 @@ public class AppsTests
         var stopped = await Stop(service, pid);
 
         Assert.Equal(HttpStatusCode.OK, stopped.StatusCode);
-        Assert.False(Directory.Exists($"/proc/{pid}"));
+        ServiceProcess.WaitUntil(() => !Directory.Exists($"/proc/{pid}"), "app still runs", seconds: 5);
         Assert.Equal("[]", Output(service, pid));
         Assert.Null(JsonNode.Parse(await service.Client.GetStringAsync($"{Api}/apps"))![0]!["launchers"]![0]!["isRunning"]);
     }

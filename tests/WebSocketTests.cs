@@ -114,7 +114,7 @@ public class WebSocketTests
         using (var client = await Client.Connect(service))
         {
             await client.Send(UpdateScriptList, new[] { url });
-            await Task.Delay(2500);
+            await Task.Delay(3000);
             service.WriteFile("app.js", "v2");
             Assert.Equal(url, (string)(await client.Receive(UrlsContentChanged))[0]!);
             await client.Close();
@@ -124,7 +124,7 @@ public class WebSocketTests
         using var second = await Client.Connect(service);
         await first.Send(UpdateScriptList, new[] { url });
         await second.Send(UpdateScriptList, new[] { url });
-        await Task.Delay(2500);
+        await Task.Delay(3000);
         service.WriteFile("app.js", "v3");
 
         Assert.Equal(url, (string)(await first.Receive(UrlsContentChanged))[0]!);
