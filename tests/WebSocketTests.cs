@@ -91,14 +91,15 @@ public class WebSocketTests
         foreach (var client in new[] { first, second })
         {
             await client.Receive(ProcessListChanged);
-            Assert.NotNull((await client.Receive(ActiveGroupsChanged))["activeGroupIds"]);
+            Assert.Equal("[\"g-1\"]", (await client.Receive(ActiveGroupsChanged))["activeGroupIds"]!.ToJsonString());
         }
 
+        await service.Client.GetStringAsync("/proxy-settings-panel/api/apps");
         await AppsTests.Stop(service, pid);
         foreach (var client in new[] { first, second })
         {
             await client.Receive(ProcessListChanged);
-            await client.Receive(ActiveGroupsChanged);
+            Assert.Equal("[]", (await client.Receive(ActiveGroupsChanged))["activeGroupIds"]!.ToJsonString());
         }
     }
 

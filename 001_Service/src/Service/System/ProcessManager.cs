@@ -177,7 +177,7 @@ public class ProcessManager
         });
 
         // Notify WebSocket clients that process list changed
-        NotifyProcessListChanged();
+        NotifyProcessListChanged(launcher.Id, process.Id);
 
         return process.Id;
     }
@@ -200,7 +200,7 @@ public class ProcessManager
                 launcher.ProcessId = null;
                 
                 // Notify WebSocket clients that process list changed
-                NotifyProcessListChanged();
+                NotifyProcessListChanged(launcher.Id, null);
             }
             catch (Exception ex)
             {
@@ -378,7 +378,7 @@ public class ProcessManager
         }
     }
 
-    private void NotifyProcessListChanged()
+    private void NotifyProcessListChanged(string launcherId, int? processId)
     {
         // Emit process list changed event
         WebSocketService.EmitProcessListChanged();
@@ -386,6 +386,12 @@ public class ProcessManager
         // Also emit groups changed event if we have a config
         if (_lastConfig != null)
         {
+            // The launcher just launched or stopped takes its new state
+            foreach (var lastLauncher in _lastConfig.Apps.SelectMany(a => a.Launchers).Where(l => l.Id == launcherId))
+            {
+                lastLauncher.IsRunning = processId != null;
+                lastLauncher.ProcessId = processId;
+            }
             var activeGroups = _groupTrackingService.CalculateActiveGroups(_lastConfig.Groups, _lastConfig.Apps);
             WebSocketService.EmitActiveGroupsChanged(activeGroups);
         }
