@@ -21,7 +21,8 @@ public class ProxyTests
             });
             app.MapGet("/{name}/x", (string name) => { seenPath = name; return "wildcard"; });
         });
-        var configuration = remote.Configuration().Replace("  hosts:\n", $"  hosts:\n  - domains: ['*.test.local']\n    host: {remote.Url}$1/\n");
+        var configuration = remote.Configuration().Replace("  hosts:\n", $"  hosts:\n  - domains: ['*.test.local', '***.deep.local']\n    host: {remote.Url}$1/\n")
+            .Replace($"url: {remote.Url}", $"url: {remote.Url}fallback");
         using var service = ServiceProcess.StartService(configuration);
 
         var request = new HttpRequestMessage(HttpMethod.Get, $"/page?back={service.Url}/home");
@@ -41,6 +42,35 @@ public class ProxyTests
         wildcard.Headers.Host = "shop.test.local";
         Assert.Equal("wildcard", await (await service.Client.SendAsync(wildcard)).Content.ReadAsStringAsync());
         Assert.Equal("shop", seenPath);
+
+        var deep = new HttpRequestMessage(HttpMethod.Get, "/x");
+        deep.Headers.Host = "a.b.deep.local";
+        await service.Client.SendAsync(deep);
+        Assert.Equal("a.b", seenPath);
+        var unmatched = new HttpRequestMessage(HttpMethod.Get, "/x");
+        unmatched.Headers.Host = "other.local";
+        Assert.Equal("wildcard", await (await service.Client.SendAsync(unmatched)).Content.ReadAsStringAsync());
+        Assert.Equal("fallback", seenPath);
+    }
+
+    [Fact]
+    public async Task HandsOnRequestBodies()
+    {
+        using var remote = new RemoteApp(app => app.MapPost("/echo", async (HttpContext c) =>
+        {
+            if (c.Request.HasFormContentType)
+            {
+                var form = await c.Request.ReadFormAsync();
+                return $"{form["name"]} {form.Files[0].Name}={form.Files[0].FileName}";
+            }
+            return $"{c.Request.ContentType} {await new StreamReader(c.Request.Body).ReadToEndAsync()}";
+        }));
+        using var service = ServiceProcess.StartService(remote.Configuration());
+
+        var text = await service.Client.PostAsync("/echo", new StringContent("hello", null, "text/plain"));
+        Assert.Equal("text/plain; charset=utf-8 hello", await text.Content.ReadAsStringAsync());
+        var form = new MultipartFormDataContent { { new StringContent("joe"), "name" }, { new ByteArrayContent("data"u8.ToArray()) { Headers = { ContentType = new("image/png") } }, "avatar", "a.png" } };
+        Assert.Equal("joe avatar=a.png", await (await service.Client.PostAsync("/echo", form)).Content.ReadAsStringAsync());
     }
 
     [Fact]
@@ -62,6 +92,7 @@ public class ProxyTests
                 await c.Response.WriteAsync("second");
             });
             app.MapGet("/missing", () => Results.NotFound("gone"));
+            app.MapGet("/dropped", (HttpContext c) => c.Abort());
         });
         using var service = ServiceProcess.StartService(remote.Configuration());
 
@@ -79,6 +110,9 @@ public class ProxyTests
         var missing = await service.Client.GetAsync("/missing");
         Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
         Assert.Equal("\"gone\"", await missing.Content.ReadAsStringAsync());
+        var dropped = await service.Client.GetAsync("/dropped");
+        Assert.Equal(HttpStatusCode.InternalServerError, dropped.StatusCode);
+        Assert.Equal("An error occurred while sending the request.", await dropped.Content.ReadAsStringAsync());
     }
 
     [Fact]
@@ -92,7 +126,7 @@ public class ProxyTests
         });
         var overrides = """
             [
-              {id: content, path: /content, type: CONTENT, value: 'root ${SOURCE_ROOT}', headers: [{key: Content-Type, value: text/plain}], data: [{type: HEADER, value: 'X-From: data'}]},
+              {id: content, path: /content, type: CONTENT, value: 'root ${SOURCE_ROOT}', headers: [{key: Content-Type, value: text/plain}], data: [{type: HEADER, value: 'X-From: data'}, {type: HEADER, value: 'Set-Cookie: a=1'}, {type: HEADER, value: 'Set-Cookie: b=2'}, {type: HEADER, value: 'Set-Cookie: c=3; Expires=Thu, 01 Jan 2037 10:00:00 GMT'}]},
               {id: file, path: '~/static/(.+)', type: FILE, value: 'static-files/$1'},
               {id: url, path: /url, type: URL, value: 'URL_OTHER'},
               {id: inject, path: /page, type: INJECT, data: [{type: head-end, value: '<script>s</script>'}, {type: body-start, value: '<b>top</b>'}, {type: end, value: '<!--end-->'}, {type: HEADER, value: 'X-Injected: yes'}]},
@@ -108,6 +142,7 @@ public class ProxyTests
         Assert.Equal($"root {service.Root}", await content.Content.ReadAsStringAsync());
         Assert.Equal("text/plain", content.Content.Headers.ContentType!.MediaType);
         Assert.Equal("data", content.Headers.GetValues("X-From").Single());
+        Assert.Equal(["a=1", "b=2", "c=3; Expires=Thu, 01 Jan 2037 10:00:00 GMT"], content.Headers.GetValues("Set-Cookie"));
 
         Assert.Equal("body{}", await service.Client.GetStringAsync("/static/app.css"));
         Assert.Equal("from other", await service.Client.GetStringAsync("/url"));
@@ -115,6 +150,9 @@ public class ProxyTests
         Assert.Equal("<html><head><title>t</title><script>s</script></head><body><b>top</b><p>page</p></body></html><!--end-->",
             await page.Content.ReadAsStringAsync());
         Assert.Equal("yes", page.Headers.GetValues("X-Injected").Single());
+        var unmatched = new HttpRequestMessage(HttpMethod.Get, "/page");
+        unmatched.Headers.Host = "other.local";
+        Assert.EndsWith("<!--end-->", await (await service.Client.SendAsync(unmatched)).Content.ReadAsStringAsync());
 
         var merged = System.Text.Json.Nodes.JsonNode.Parse(await service.Client.GetStringAsync("/merged.json"))!;
         Assert.Equal("""{"a":1,"nested":{"x":2,"y":3},"b":2,"c":[1]}""", merged.ToJsonString());

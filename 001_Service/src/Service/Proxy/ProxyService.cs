@@ -106,24 +106,24 @@ namespace App.Service.Proxy
             this.LoadConfiguration(configFile);
             Params = this.ReadParameters();
 
-            var d = Config.Settings.Default;
+            var d = Config.Settings.Default ?? new ConfigSettingsDefaultModel();
 
             if (Request != null)
             {
                 d.Port = Request.Host.Port ?? d.Port;
                 d.Protocol = Request.Protocol;
                 d.Host = Request.Host.Host;
+            }
 
-                Params.Cors = Params.Cors ? Params.Cors : d.Cors;
-                Params.Host = Params.Host != null ? Params.Host : d.Host;
-                Params.Port = Params.Port != 0 ? Params.Port : d.Port;
-                Params.Protocol = Params.Protocol != null ? Params.Protocol : d.Protocol;
-                Params.Url = Params.Url != null ? Params.Url : d.Url;
-                Params.UseOverrides = Params.UseOverrides ? Params.UseOverrides : d.UseOverrides;
-                if (!Params.Url.EndsWith("/"))
-                {
-                    Params.Url = Params.Url + "/";
-                }
+            Params.Cors = Params.Cors ? Params.Cors : d.Cors;
+            Params.Host = Params.Host != null ? Params.Host : d.Host;
+            Params.Port = Params.Port != 0 ? Params.Port : d.Port;
+            Params.Protocol = Params.Protocol != null ? Params.Protocol : d.Protocol;
+            Params.Url = Params.Url != null ? Params.Url : d.Url;
+            Params.UseOverrides = Params.UseOverrides ? Params.UseOverrides : d.UseOverrides;
+            if (!Params.Url.EndsWith("/"))
+            {
+                Params.Url = Params.Url + "/";
             }
         }
 
@@ -364,7 +364,15 @@ namespace App.Service.Proxy
             var contentType = Request?.ContentType ?? string.Empty;
             if (!contentType.Contains("application/x-www-form-urlencoded") && !contentType.Contains("application/json"))
             {
-                return null;
+                if (string.IsNullOrEmpty(contentType))
+                {
+                    return null;
+                }
+                // Any other body (text, XML, binary) goes on as it came, with its own Content-Type
+                var rawContent = new StreamContent(Request!.Body);
+                rawContent.Headers.TryAddWithoutValidation("Content-Type", contentType);
+                rawContent.Headers.ContentLength = Request.ContentLength;
+                return rawContent;
             }
             using var reader = new StreamReader(Request!.Body, Encoding.UTF8);
             var body = await reader.ReadToEndAsync();
@@ -397,6 +405,13 @@ namespace App.Service.Proxy
             if (Request?.Form?.Files != null)
             {
                 var multipartContent = new MultipartFormDataContent();
+                foreach (var field in Request.Form)
+                {
+                    foreach (var fieldValue in field.Value)
+                    {
+                        multipartContent.Add(new StringContent(fieldValue ?? string.Empty), field.Key);
+                    }
+                }
                 foreach (var file in Request.Form.Files)
                 {
                     if (file.Length > 0)
@@ -404,7 +419,7 @@ namespace App.Service.Proxy
                         var fileStream = file.OpenReadStream();
                         var streamContent = new StreamContent(fileStream);
                         streamContent.Headers.ContentType = new MediaTypeHeaderValue(file.ContentType);
-                        multipartContent.Add(streamContent, "file", file.FileName);
+                        multipartContent.Add(streamContent, file.Name, file.FileName);
                     }
                 }
                 return multipartContent;
@@ -482,6 +497,7 @@ namespace App.Service.Proxy
                     };
                     throw new Exception("App " + appName + " not working");
                 }
+                throw;
             }
             catch (Exception)
             {
@@ -1052,7 +1068,8 @@ namespace App.Service.Proxy
 
         private ConfigSettingsDefaultModel ReadParameters()
         {
-            var param = new ConfigSettingsDefaultModel();
+            // Nothing set yet: Init takes each value from the configured defaults
+            var param = new ConfigSettingsDefaultModel { Port = 0, Url = null!, UseOverrides = false, Protocol = null!, Host = null!, Cors = false };
             return param;
         }
 
@@ -1081,12 +1098,12 @@ namespace App.Service.Proxy
             {
                 case "INJECT":
                     var targetUrl = requestedPath.ToString();
-                    if (this.Host?.Host?.EndsWith("/") == true)
+                    if (Params.Url.EndsWith("/"))
                     {
                         // Remove leading slash if host ends with '/'
                         targetUrl = targetUrl[1..];
                     }
-                    targetUrl = this.Host?.Host + targetUrl;
+                    targetUrl = Params.Url + targetUrl;
                     result = await MakeRealRequest(targetUrl);
                     foreach (var overrideData in theOverride.Data)
                     {

@@ -24,7 +24,7 @@ namespace App.Model.Config
             {
                 if (pattern.Contains("*"))
                 {
-                    var isMatch = pattern.Replace("***", "(.*?)").Replace("*", "([a-z0-9-]{1,})");
+                    var isMatch = pattern.Replace("***", "(.{0,}?)").Replace("*", "([a-z0-9-]{1,})");
                     var result = Regex.Match(domain, isMatch);
                     if (!result.Success)
                         continue;

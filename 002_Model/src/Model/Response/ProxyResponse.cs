@@ -89,7 +89,7 @@ namespace App.Model.Response
 
         public ProxyResponse AddHeader(string header)
         {
-            var split = header.Split(":");
+            var split = header.Split(":", 2);
             if (split.Length == 2)
             {
                 AddHeader(split[0].Trim(), split[1].Trim());
@@ -119,7 +119,7 @@ namespace App.Model.Response
             var vals = new List<string>();
             if (Headers.ContainsKey(header))
             {
-                vals.Add((string)Headers[header]!);
+                vals.AddRange(Headers[header]!);
             }
             vals.AddRange(values);
 
