@@ -15,13 +15,13 @@ public class AppsTests
     internal static string Apps(string command) =>
         $"[{{id: app-1, name: demo, relatedGroup: g-1, launchers: [{{id: l-1, name: serve, command: {command}}}]}}]";
 
-    /// <summary>Writes an app on the service's PATH that prints its folder, then a tick a second, and launches it.</summary>
+    /// <summary>Writes an app on the service's PATH that prints its folder and arguments, then a tick a second, and launches it.</summary>
     internal static async Task<int> Launch(ServiceProcess service, string command)
     {
-        var path = service.WriteFile($"bin/{command}", "#!/bin/bash\necho \"started in $(pwd)\"\nwhile true; do echo tick; sleep 1; done\n");
+        var path = service.WriteFile($"bin/{command.Split(' ')[0]}", "#!/bin/bash\necho \"started in $(pwd) [$1]\"\nwhile true; do echo tick; sleep 1; done\n");
         File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         Directory.CreateDirectory(Path.Combine(service.Root, "work"));
-        var launcher = $$"""{"id":"l-1","name":"serve","command":"{{command}}","workingDirectory":"${SOURCE_ROOT}/work"}""";
+        var launcher = $$"""{"id":"l-1","name":"serve","command":{{System.Text.Json.JsonSerializer.Serialize(command)}},"workingDirectory":"${SOURCE_ROOT}/work"}""";
         var answer = await service.Client.PostAsync($"{Api}/apps/launch?appName=demo", Json(launcher));
         return int.Parse(await answer.Content.ReadAsStringAsync());
     }
@@ -40,12 +40,12 @@ public class AppsTests
     public async Task LaunchListsOutputsAndStopsAnApp()
     {
         using var remote = new RemoteApp(_ => { });
-        using var service = ServiceProcess.StartService(remote.Configuration(apps: Apps("fakeapp1")));
+        using var service = ServiceProcess.StartService(remote.Configuration(apps: Apps("fakeapp1 \"two words\" --port 1")));
 
-        var pid = await Launch(service, "fakeapp1");
+        var pid = await Launch(service, "fakeapp1 \"two words\" --port 1");
 
-        ServiceProcess.WaitUntil(() => Output(service, pid).Contains($"started in {service.Root}/work"), "no output cached");
-        Assert.Contains($"[demo:serve] started in {service.Root}/work", service.Output);
+        ServiceProcess.WaitUntil(() => Output(service, pid).Contains($"started in {service.Root}/work [two words]"), "no output cached");
+        Assert.Contains($"[demo:serve] started in {service.Root}/work [two words]", service.Output);
         var launcher = JsonNode.Parse(await service.Client.GetStringAsync($"{Api}/apps"))![0]!["launchers"]![0]!;
         Assert.True((bool)launcher["isRunning"]!);
         Assert.Equal(pid, (int)launcher["processId"]!);

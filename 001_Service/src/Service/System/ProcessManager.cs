@@ -5,6 +5,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Management;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using App.Model.Config;
 using App.Model.WebSockets;
 using App.Model.System;
@@ -51,9 +52,9 @@ public class ProcessManager
                     }
                     else
                     {
-                        // Unix/Linux: Use exact process name matching
+                        // Unix/Linux: Use exact process name matching, against the command's program
                         string processName = CommandWithoutFlags(process.ProcessName);
-                        isMatch = processName == appWithoutFlags;
+                        isMatch = processName == Path.GetFileName(appWithoutFlags.Split(" ")[0]);
                         
                         if (processName.Contains("dev:pa") || appWithoutFlags.Contains("dev:pa"))
                         {
@@ -410,7 +411,7 @@ public class ProcessManager
         // For macOS and Linux
         else
         {
-            return ("/bin/bash", $"-c \"{command}\"");
+            return ("/bin/bash", $"-c {QuoteArgument(command)}");
         }
     }
 
@@ -434,7 +435,7 @@ public class ProcessManager
                 }
                 else
                 {
-                    return (shellExe, $"-c \"{command}\"");
+                    return (shellExe, $"-c {QuoteArgument(command)}");
                 }
             }
         }
@@ -443,20 +444,20 @@ public class ProcessManager
         var bashPath = Environment.GetEnvironmentVariable("BASH_PATH");
         if (!string.IsNullOrEmpty(bashPath) && File.Exists(bashPath))
         {
-            return (bashPath, $"-c \"{command}\"");
+            return (bashPath, $"-c {QuoteArgument(command)}");
         }
 
         // Look for bash in PATH
         var bashInPath = FindBashInPath();
         if (bashInPath != null)
         {
-            return (bashInPath, $"-c \"{command}\"");
+            return (bashInPath, $"-c {QuoteArgument(command)}");
         }
 
         // Check for WSL (Windows Subsystem for Linux)
         if (IsCommandAvailable("wsl.exe"))
         {
-            return ("wsl.exe", $"-e bash -c \"{command}\"");
+            return ("wsl.exe", $"-e bash -c {QuoteArgument(command)}");
         }
 
         // Common locations where bash might be found on Windows
@@ -475,20 +476,28 @@ public class ProcessManager
         {
             if (!string.IsNullOrEmpty(path) && File.Exists(path))
             {
-                return (path, $"-c \"{command}\"");
+                return (path, $"-c {QuoteArgument(command)}");
             }
         }
 
         // Check if bash is available in PATH as a fallback
         if (IsCommandAvailable("bash.exe"))
         {
-            return ("bash.exe", $"-c \"{command}\"");
+            return ("bash.exe", $"-c {QuoteArgument(command)}");
         }
 
         // Final fallback to cmd.exe with better error message
         Console.WriteLine("Warning: No bash shell found on Windows. Falling back to cmd.exe. Commands like 'cp' and 'rm' may not work.");
         Console.WriteLine("Tip: Set BASH_PATH or SHELL_COMMAND environment variable to specify custom shell path.");
         return ("cmd.exe", $"/c \"{command}\"");
+    }
+
+    /// <summary>
+    /// Quotes the command as one argument: its own quotes, and the backslashes before them, escaped
+    /// </summary>
+    private static string QuoteArgument(string command)
+    {
+        return "\"" + Regex.Replace(Regex.Replace(command, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
     }
 
     /// <summary>
@@ -616,9 +625,9 @@ public class ProcessManager
                 }
             }
             
-            // Fallback to exact matching on the process name
+            // Fallback to exact matching on the process name, against the command's program
             var processWithoutFlags = CommandWithoutFlags(process.ProcessName);
-            return processWithoutFlags == appWithoutFlags;
+            return processWithoutFlags == Path.GetFileName(appWithoutFlags.Split(" ")[0]);
         }
         catch
         {
