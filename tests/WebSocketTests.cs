@@ -55,6 +55,8 @@ public class WebSocketTests
             await _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
         }
 
+        public void Abort() => _socket.Abort();
+
         public void Dispose() => _socket.Dispose();
     }
 
@@ -107,10 +109,14 @@ public class WebSocketTests
     public async Task ChangedOverrideFileIsToldToWatchingClientsAfterReconnect()
     {
         using var remote = new RemoteApp(_ => { });
-        using var service = ServiceProcess.StartService(remote.Configuration("[{id: js, path: /app.js, type: FILE, value: '${SOURCE_ROOT}/app.js'}]"));
+        using var service = ServiceProcess.StartService(remote.Configuration(
+            "[{id: js, path: /app.js, type: FILE, value: '${SOURCE_ROOT}/app.js'}, {id: other, path: /other.js, type: FILE, value: '${SOURCE_ROOT}/other.js'}]"));
         service.WriteFile("app.js", "v1");
+        service.WriteFile("other.js", "v1");
         var url = $"{service.Url}/app.js";
+        var otherUrl = $"{service.Url}/other.js";
         Assert.Equal("v1", await service.Client.GetStringAsync("/app.js"));
+        Assert.Equal("v1", await service.Client.GetStringAsync("/other.js"));
 
         using (var client = await Client.Connect(service))
         {
@@ -120,15 +126,22 @@ public class WebSocketTests
             Assert.Equal(url, (string)(await client.Receive(UrlsContentChanged))[0]!);
             await client.Close();
         }
+        ServiceProcess.WaitUntil(() => service.Output.Contains("Disconnected from WebSocket connection"), "closed connection kept");
+        using (var dropped = await Client.Connect(service))
+        {
+            dropped.Abort();
+        }
+        ServiceProcess.WaitUntil(() => service.Output.Split("Disconnected from WebSocket connection").Length == 3, "dropped connection kept");
 
         using var first = await Client.Connect(service);
         using var second = await Client.Connect(service);
         await first.Send(UpdateScriptList, new[] { url });
-        await second.Send(UpdateScriptList, new[] { url });
+        await second.Send(UpdateScriptList, new[] { otherUrl });
         await Task.Delay(3000);
         service.WriteFile("app.js", "v3");
+        service.WriteFile("other.js", "v3");
 
-        Assert.Equal(url, (string)(await first.Receive(UrlsContentChanged))[0]!);
-        Assert.Equal(url, (string)(await second.Receive(UrlsContentChanged))[0]!);
+        Assert.Contains(url, (await first.Receive(UrlsContentChanged)).AsArray().Select(u => (string)u!));
+        Assert.Contains(otherUrl, (await second.Receive(UrlsContentChanged)).AsArray().Select(u => (string)u!));
     }
 }

@@ -13,6 +13,7 @@ namespace App.Service
     {
         private static List<WebSocketService> Connections = new();
         private WebSocket _webSocket;
+        private readonly SemaphoreSlim _sendLock = new(1, 1);
         public List<string> WatchedUrls { get; set; } = new();
         public List<int> WatchedPids { get; set; } = new();
         private readonly FileSystemService _fileSystemService;
@@ -110,6 +111,7 @@ namespace App.Service
             catch (Exception exception)
             {
                 Console.WriteLine($"WebSocket Error: {exception.Message}");
+                await Disconnecting(context);
             }
         }
 
@@ -135,9 +137,18 @@ namespace App.Service
 
             var buffer = new ArraySegment<byte>(Encoding.UTF8.GetBytes(serializedMessage));
 
-            if (_webSocket.State == WebSocketState.Open)
+            // One send at a time on a socket: responses and events are sent from several threads
+            await _sendLock.WaitAsync();
+            try
             {
-                await _webSocket.SendAsync(buffer, WebSocketMessageType.Text, true, CancellationToken.None);
+                if (_webSocket?.State == WebSocketState.Open)
+                {
+                    await _webSocket.SendAsync(buffer, WebSocketMessageType.Text, true, CancellationToken.None);
+                }
+            }
+            finally
+            {
+                _sendLock.Release();
             }
         }
 
@@ -191,6 +202,8 @@ namespace App.Service
             Console.WriteLine($"Event received and handled.");
 
             bool shouldSendMessage = false;
+            // Each connection narrows its own copy: the message is shared by every connection
+            message = new MessageModel { Type = message.Type, ConnectionType = message.ConnectionType, WatchedUrls = message.WatchedUrls, WatchedPids = message.WatchedPids, Data = message.Data };
 
             if (message.WatchedUrls != null && WatchedUrls.Intersect(message.WatchedUrls).Any())
             {
