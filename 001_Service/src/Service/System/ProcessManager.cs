@@ -40,6 +40,8 @@ public class ProcessManager
             foreach (var launcher in app.Launchers)
             {
                 var appWithoutFlags = CommandWithoutFlags(launcher.Command);
+                // The process name is the command's program
+                var appProgram = Path.GetFileName(appWithoutFlags.Split(" ")[0]);
 
                 foreach (var process in processes)
                 {
@@ -48,13 +50,13 @@ public class ProcessManager
                     if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                     {
                         // Windows: Use enhanced matching for cross-platform shell scenarios
-                        isMatch = IsProcessMatchingOnWindows(process, launcher.Command, appWithoutFlags);
+                        isMatch = IsProcessMatchingOnWindows(process, launcher.Command, appProgram);
                     }
                     else
                     {
                         // Unix/Linux: Use exact process name matching, against the command's program
                         string processName = CommandWithoutFlags(process.ProcessName);
-                        isMatch = processName == Path.GetFileName(appWithoutFlags.Split(" ")[0]);
+                        isMatch = processName == appProgram;
                         
                         if (processName.Contains("dev:pa") || appWithoutFlags.Contains("dev:pa"))
                         {
@@ -570,7 +572,7 @@ public class ProcessManager
     /// Checks if a process matches our launcher command using enhanced Windows process matching
     /// that can detect commands running through different shells (cmd.exe, bash.exe, etc.)
     /// </summary>
-    private bool IsProcessMatchingOnWindows(Process process, string launcherCommand, string appWithoutFlags)
+    private bool IsProcessMatchingOnWindows(Process process, string launcherCommand, string appProgram)
     {
         try
         {
@@ -627,7 +629,7 @@ public class ProcessManager
             
             // Fallback to exact matching on the process name, against the command's program
             var processWithoutFlags = CommandWithoutFlags(process.ProcessName);
-            return processWithoutFlags == Path.GetFileName(appWithoutFlags.Split(" ")[0]);
+            return processWithoutFlags == appProgram;
         }
         catch
         {
