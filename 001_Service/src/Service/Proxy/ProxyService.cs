@@ -106,21 +106,21 @@ namespace App.Service.Proxy
             this.LoadConfiguration(configFile);
             Params = this.ReadParameters();
 
-            var d = Config.Settings.Default ?? new ConfigSettingsDefaultModel();
+            var defaults = Config.Settings.Default ?? new ConfigSettingsDefaultModel();
 
             if (Request != null)
             {
-                d.Port = Request.Host.Port ?? d.Port;
-                d.Protocol = Request.Protocol;
-                d.Host = Request.Host.Host;
+                defaults.Port = Request.Host.Port ?? defaults.Port;
+                defaults.Protocol = Request.Protocol;
+                defaults.Host = Request.Host.Host;
             }
 
-            Params.Cors = Params.Cors ? Params.Cors : d.Cors;
-            Params.Host = Params.Host != null ? Params.Host : d.Host;
-            Params.Port = Params.Port != 0 ? Params.Port : d.Port;
-            Params.Protocol = Params.Protocol != null ? Params.Protocol : d.Protocol;
-            Params.Url = Params.Url != null ? Params.Url : d.Url;
-            Params.UseOverrides = Params.UseOverrides ? Params.UseOverrides : d.UseOverrides;
+            Params.Cors = Params.Cors ? Params.Cors : defaults.Cors;
+            Params.Host = Params.Host != null ? Params.Host : defaults.Host;
+            Params.Port = Params.Port != 0 ? Params.Port : defaults.Port;
+            Params.Protocol = Params.Protocol != null ? Params.Protocol : defaults.Protocol;
+            Params.Url = Params.Url != null ? Params.Url : defaults.Url;
+            Params.UseOverrides = Params.UseOverrides ? Params.UseOverrides : defaults.UseOverrides;
             if (!Params.Url.EndsWith("/"))
             {
                 Params.Url = Params.Url + "/";
@@ -149,7 +149,7 @@ namespace App.Service.Proxy
             ConfigOverrideModel? match;
             foreach (var ro in overrides)
             {
-                match = ro.IsMatch(method, path);
+                match = ro.Match(method, path);
                 if (match != null)
                 {
                     return match;
@@ -161,7 +161,7 @@ namespace App.Service.Proxy
                 foreach (var ho in this.Host.Overrides)
                 {
                     ho.GroupName = "Host: " + this.Host.Host;
-                    match = ho.IsMatch(method, path);
+                    match = ho.Match(method, path);
                     if (match != null)
                     {
                         return match;
@@ -174,7 +174,7 @@ namespace App.Service.Proxy
                 foreach (var go in this.Config.Overrides)
                 {
                     go.GroupName = "Global Overrides";
-                    match = go.IsMatch(method, path);
+                    match = go.Match(method, path);
                     if (match != null)
                     {
                         return match;
@@ -200,7 +200,7 @@ namespace App.Service.Proxy
                     foreach (var ro in group.Overrides)
                     {
                         ro.GroupName = group.Name ?? group.Id;
-                        match = ro.IsMatch(method, path);
+                        match = ro.Match(method, path);
                         if (match != null)
                         {
                             return match;
@@ -1334,15 +1334,15 @@ namespace App.Service.Proxy
                     // Merging string
                     var divider = Encoding.UTF8.GetBytes(textDivider);
                     var finalBuffer = new List<byte>();
-                    var isFirst = false;
+                    var hasPrevious = false;
                     foreach (var content in contents)
                     {
-                        if (isFirst)
+                        if (hasPrevious)
                         {
                             finalBuffer.AddRange(divider);
                         }
                         finalBuffer.AddRange(content);
-                        isFirst = true;
+                        hasPrevious = true;
                     }
 
                     newContent = finalBuffer.ToArray();

@@ -24,8 +24,8 @@ namespace App.Model.Config
             {
                 if (pattern.Contains("*"))
                 {
-                    var isMatch = pattern.Replace("***", "(.{0,}?)").Replace("*", "([a-z0-9-]{1,})");
-                    var result = Regex.Match(domain, isMatch);
+                    var regex = pattern.Replace("***", "(.{0,}?)").Replace("*", "([a-z0-9-]{1,})");
+                    var result = Regex.Match(domain, regex);
                     if (!result.Success)
                         continue;
 

@@ -48,17 +48,17 @@ namespace App.Model.Config
         [YamlDotNet.Serialization.YamlIgnore]
         public string? GroupName { get; set; }
 
-        public ConfigOverrideModel? IsMatch(string method, PathModel path)
+        public ConfigOverrideModel? Match(string method, PathModel path)
         {
             if (Method != method.ToUpper())
             {
                 return null;
             }
 
-            var result = Path.Contains(path);
+            var result = Path.Match(path);
             if (result != null)
             {
-                var value = new ConfigOverrideModel
+                var match = new ConfigOverrideModel
                 {
                     Method = Method,
                     Path = Path,
@@ -76,13 +76,13 @@ namespace App.Model.Config
                     {
                         var name = $"${i}";
 
-                        value.Value = value.Value.Replace(name, p);
+                        match.Value = match.Value.Replace(name, p);
 
                         i++;
                     }
                 }
 
-                return value;
+                return match;
             }
 
             return null;

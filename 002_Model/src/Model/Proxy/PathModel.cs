@@ -79,7 +79,7 @@ namespace App.Model.Proxy
             return Url + queryStringString;
         }
 
-        public PathModel? Contains(PathModel path)
+        public PathModel? Match(PathModel path)
         {
             var newPath = this;
             if (Url.StartsWith("~"))
