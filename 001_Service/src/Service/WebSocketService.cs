@@ -230,7 +230,7 @@ namespace App.Service
         
         public static MessageModel Emit(MessageTypeEnum type, object data)
         {
-            MessageModel message = new MessageModel(type, (dynamic)data);
+            var message = new MessageModel(type, data);
             Event?.Invoke(null, message);
             return message;
         }

@@ -433,12 +433,10 @@ namespace App.Service.Proxy
             if (Request == null)
             { throw new Exception(); }
             var request = new HttpRequestMessage(method, url);
-            byte[] ByteArray;
 
             if (method == HttpMethod.Post || method == HttpMethod.Put || method == HttpMethod.Patch)
             {
-                HttpContent? postDataContent = null;
-                postDataContent = GetFileFormData();
+                HttpContent? postDataContent = GetFileFormData();
                 if (postDataContent == null)
                 {
                     postDataContent = await GetStringFormData();
@@ -450,14 +448,7 @@ namespace App.Service.Proxy
                 }
             }
 
-            try
-            {
-                this.AddHeaders(request.Headers, new Dictionary<string, StringValues>(Request.Headers));
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            this.AddHeaders(request.Headers, new Dictionary<string, StringValues>(Request.Headers));
 
             if (Config.ShowHeadersInConsole)
             {
@@ -499,10 +490,6 @@ namespace App.Service.Proxy
                 }
                 throw;
             }
-            catch (Exception)
-            {
-                throw;
-            }
 
             if (Config.ShowHeadersInConsole)
             {
@@ -518,8 +505,8 @@ namespace App.Service.Proxy
                 Console.WriteLine($"------------------------------------------\n");
             }
 
-            ByteArray = await httpResponse.Content.ReadAsByteArrayAsync();
-            var response = new ProxyResponse(ByteArray, statusCode: (int)httpResponse.StatusCode)
+            var content = await httpResponse.Content.ReadAsByteArrayAsync();
+            var response = new ProxyResponse(content, statusCode: (int)httpResponse.StatusCode)
             {
                 IsFile = true,
             };
@@ -539,15 +526,12 @@ namespace App.Service.Proxy
 
         public async Task<ProxyResponse> MakeRealRequest(string url)
         {
-            var response = await MakeRealRequest(new PathModel(url));
-            return response;
+            return await MakeRealRequest(new PathModel(url));
         }
 
         public async Task<ProxyResponse> MakeRealRequest(PathModel url)
         {
-            var requestUrl = url.ToString();
-            var response = await SendRequestAsync(requestUrl, Request.Method.ToHttpMethod());
-            return response;
+            return await SendRequestAsync(url.ToString(), Request.Method.ToHttpMethod());
         }
 
         public async Task<ProxyResponse> ProxyToUrl(HttpRequest request, string targetUrl)
@@ -1069,8 +1053,7 @@ namespace App.Service.Proxy
         private ConfigSettingsDefaultModel ReadParameters()
         {
             // Nothing set yet: Init takes each value from the configured defaults
-            var param = new ConfigSettingsDefaultModel { Port = 0, Url = null!, UseOverrides = false, Protocol = null!, Host = null!, Cors = false };
-            return param;
+            return new ConfigSettingsDefaultModel { Port = 0, Url = null!, UseOverrides = false, Protocol = null!, Host = null!, Cors = false };
         }
 
         public static string GetCurrentValue(string value)
@@ -1262,8 +1245,6 @@ namespace App.Service.Proxy
                 default:
                     break;
             }
-
-            contents = null;
 
             foreach (var overrideData in theOverride.Data)
             {

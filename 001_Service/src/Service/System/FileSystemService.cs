@@ -54,8 +54,7 @@ public class FileSystemService
             path = Path.Combine(original, file);
         }
 
-        var json = await File.ReadAllTextAsync(path);
-        return json;
+        return await File.ReadAllTextAsync(path);
     }
 
     public async Task WriteFile(string path, string content, bool checkExists = true)
@@ -88,8 +87,7 @@ public class FileSystemService
             path = Path.Combine(original, file);
         }
 
-        var bytes = await File.ReadAllBytesAsync(path);
-        return bytes;
+        return await File.ReadAllBytesAsync(path);
     }
 
     public string EncodeJson<T>(T data)
@@ -101,8 +99,7 @@ public class FileSystemService
             PropertyNameCaseInsensitive = true,
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase
         };
-        var json = JsonSerializer.Serialize(data, jsonOptions);
-        return json;
+        return JsonSerializer.Serialize(data, jsonOptions);
     }
 
     public T ParseJson<T>(string json)
@@ -125,8 +122,7 @@ public class FileSystemService
             .WithNamingConvention(CamelCaseNamingConvention.Instance)
             .WithTypeConverter(new AttributeBasedTypeConverter())
             .Build();
-        var yaml = serializer.Serialize(data);
-        return yaml;
+        return serializer.Serialize(data);
     }
 
     public T ParseYaml<T>(string yaml)

@@ -60,7 +60,7 @@ public class ProcessManager
                         
                         if (processName.Contains("dev:pa") || appWithoutFlags.Contains("dev:pa"))
                         {
-                            Console.WriteLine($"match={(isMatch?"True":"False")}  {processName} =?= {appWithoutFlags}");
+                            Console.WriteLine($"match={isMatch}  {processName} =?= {appWithoutFlags}");
                         }
                     }
                     

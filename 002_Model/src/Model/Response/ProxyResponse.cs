@@ -77,7 +77,7 @@ namespace App.Model.Response
 
             foreach (var header in headers)
             {
-                var values = header.Value.Where(v => v != null).Select(v => v);
+                var values = header.Value.Where(v => v != null);
                 if (values.Any())
                 {
                     AddHeader(header.Key, values.ToArray()!);
