@@ -15,7 +15,7 @@ internal class Program
             builder.Services.AddHttpClient("ProxyClient")
                 .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
 
-            // Add WebSocketService as a singleton
+            // Add the services
             builder.Services.AddSingleton<App.Service.System.FileSystemService>();
             builder.Services.AddSingleton<App.Service.System.ProcessManager>();
             builder.Services.AddTransient<App.Service.WebSocketService>(); // one per connection

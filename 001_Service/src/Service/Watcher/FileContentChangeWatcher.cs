@@ -57,7 +57,7 @@ namespace App.Service.Watcher
                 .Distinct()
                 .ToList();
 
-            var taskList = new List<Task<(string, string, double)>>();
+            var taskList = new List<Task<(string Url, string ContentHash, double LoadTime)>>();
 
             var localUrlsCopy = LocalUrls.ToList();
 
@@ -78,17 +78,17 @@ namespace App.Service.Watcher
 
             foreach (var result in await Task.WhenAll(taskList.ToArray()))
             {
-                if (UrlContentHash.ContainsKey(result.Item1))
+                if (UrlContentHash.ContainsKey(result.Url))
                 {
-                    if (UrlContentHash[result.Item1] != result.Item2)
+                    if (UrlContentHash[result.Url] != result.ContentHash)
                     {
-                        UrlContentHash[result.Item1] = result.Item2;
-                        changed.Add(result.Item1);
+                        UrlContentHash[result.Url] = result.ContentHash;
+                        changed.Add(result.Url);
                     }
                 }
                 else
                 {
-                    UrlContentHash[result.Item1] = result.Item2;
+                    UrlContentHash[result.Url] = result.ContentHash;
                 }
             }
 
