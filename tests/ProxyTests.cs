@@ -47,10 +47,13 @@ public class ProxyTests
         deep.Headers.Host = "a.b.deep.local";
         await service.Client.SendAsync(deep);
         Assert.Equal("a.b", seenPath);
-        var unmatched = new HttpRequestMessage(HttpMethod.Get, "/x");
-        unmatched.Headers.Host = "other.local";
-        Assert.Equal("wildcard", await (await service.Client.SendAsync(unmatched)).Content.ReadAsStringAsync());
-        Assert.Equal("fallback", seenPath);
+        foreach (var other in new[] { "other.local", "a.shop.test.local", "shop-test.local" })
+        {
+            var unmatched = new HttpRequestMessage(HttpMethod.Get, "/x");
+            unmatched.Headers.Host = other;
+            Assert.Equal("wildcard", await (await service.Client.SendAsync(unmatched)).Content.ReadAsStringAsync());
+            Assert.Equal("fallback", seenPath);
+        }
     }
 
     [Fact]
@@ -170,7 +173,9 @@ public class ProxyTests
               {id: g2, path: /only, type: CONTENT, value: global},
               {id: g3, method: POST, path: /post, type: CONTENT, value: posted},
               {id: g4, path: '/query?mode=on', type: CONTENT, value: query},
-              {id: g5, path: '~/items/([0-9]+)', type: CONTENT, value: 'item $1'}
+              {id: g5, path: '~/items/([0-9]+)', type: CONTENT, value: 'item $1'},
+              {id: g6, path: '~/ten/(.)(.)(.)(.)(.)(.)(.)(.)(.)(.)', type: CONTENT, value: '$10 $1'},
+              {id: g7, path: '/multi?tag=a&tag=b=c', type: CONTENT, value: multi}
             ]
             """;
         var groups = """
@@ -191,6 +196,8 @@ public class ProxyTests
         Assert.Equal("remote", await service.Client.GetStringAsync("/query?mode=off"));
         Assert.Equal("item 42", await service.Client.GetStringAsync("/items/42"));
         Assert.Equal("remote", await service.Client.GetStringAsync("/items/abc"));
+        Assert.Equal("j a", await service.Client.GetStringAsync("/ten/abcdefghij"));
+        Assert.Equal("multi", await service.Client.GetStringAsync("/multi?tag=a&tag=b=c"));
     }
 
     [Fact]

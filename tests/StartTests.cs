@@ -20,15 +20,15 @@ public class StartTests
         var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "configuration.yml");
         var config = new ConfigModel
         {
-            Overrides = [new ConfigOverrideModel { Path = "/api/x?a=1", Type = "CONTENT", Value = "hi" }],
+            Overrides = [new ConfigOverrideModel { Path = "/api/x?a=1&a=2", Type = "CONTENT", Value = "hi" }],
         };
 
         await fileSystem.WriteYaml(path, config, checkExists: false);
         var read = await fileSystem.ReadYaml<ConfigModel>(path);
 
-        Assert.Contains("path: /api/x?a=1", File.ReadAllText(path));
+        Assert.Contains("path: /api/x?a=1&a=2", File.ReadAllText(path));
         var theOverride = Assert.Single(read.Overrides);
-        Assert.Equal("/api/x?a=1", theOverride.Path.ToString());
+        Assert.Equal("/api/x?a=1&a=2", theOverride.Path.ToString());
         Assert.Equal("hi", theOverride.Value);
     }
 

@@ -24,7 +24,7 @@ namespace App.Model.Config
             {
                 if (pattern.Contains("*"))
                 {
-                    var regex = pattern.Replace("***", "(.{0,}?)").Replace("*", "([a-z0-9-]{1,})");
+                    var regex = "^" + Regex.Escape(pattern).Replace(@"\*\*\*", "(.{0,}?)").Replace(@"\*", "([a-z0-9-]{1,})") + "$";
                     var result = Regex.Match(domain, regex);
                     if (!result.Success)
                         continue;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
+using System.Text.RegularExpressions;
 using App.Model.Proxy;
 
 namespace App.Model.Config
@@ -76,7 +77,7 @@ namespace App.Model.Config
                     {
                         var name = $"${i}";
 
-                        match.Value = match.Value.Replace(name, p);
+                        match.Value = Regex.Replace(match.Value, Regex.Escape(name) + "(?![0-9])", _ => p);
 
                         i++;
                     }

@@ -32,10 +32,10 @@ namespace App.Model.Proxy
                 var queryParams = query.Split("&");
                 foreach (var q in queryParams)
                 {
-                    var keyValue = q.Split("=");
+                    var keyValue = q.Split("=", 2);
                     if (keyValue.Length >= 2)
                     {
-                        dict.Add(keyValue[0], keyValue[1]);
+                        dict[keyValue[0]] = StringValues.Concat(dict.GetValueOrDefault(keyValue[0]), keyValue[1]);
                     }
                 }
                 queryCollections = new QueryCollection(dict);
@@ -66,7 +66,7 @@ namespace App.Model.Proxy
             {
                 foreach (var param in QueryParams)
                 {
-                    queryString.Add($"{param.Key}={param.Value}");
+                    queryString.AddRange(param.Value.Select(value => $"{param.Key}={value}"));
                 }
             }
 
