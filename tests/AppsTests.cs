@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -60,7 +61,7 @@ public class AppsTests
     }
 
     [Fact]
-    public async Task AppOutputIsCachedButNotPrintedWhenDisabled()
+    public async Task AppOutputIsCachedUntilTheAppEndsButNotPrintedWhenDisabled()
     {
         using var remote = new RemoteApp(_ => { });
         using var service = ServiceProcess.StartService(remote.Configuration(), "--disable-apps-output");
@@ -70,6 +71,9 @@ public class AppsTests
         ServiceProcess.WaitUntil(() => Output(service, pid).Contains("tick"), "no output cached");
         Assert.Contains("> app starting: demo / serve", service.Output);
         Assert.DoesNotContain("[demo:serve]", service.Output);
+
+        Process.GetProcessById(pid).Kill();
+        ServiceProcess.WaitUntil(() => Output(service, pid) == "[]", "output of an ended app kept", seconds: 5);
     }
 
     [Fact]

@@ -25,13 +25,13 @@ public class ProxyTests
             .Replace($"url: {remote.Url}", $"url: {remote.Url}fallback");
         using var service = ServiceProcess.StartService(configuration);
 
-        var request = new HttpRequestMessage(HttpMethod.Get, $"/page?back={service.Url}/home");
+        var request = new HttpRequestMessage(HttpMethod.Get, $"/page?back={Uri.EscapeDataString(service.Url + "/home?a=1&b=2")}");
         request.Headers.Referrer = new Uri(service.Url + "/");
         var answer = await service.Client.SendAsync(request);
         var body = await answer.Content.ReadAsStringAsync();
 
         Assert.Equal($"http://localhost:{remote.Port}/", seenReferer);
-        Assert.Equal($"http://localhost:{remote.Port}/home", seenBack);
+        Assert.Equal($"http://localhost:{remote.Port}/home?a=1&b=2", seenBack);
         Assert.Contains($"see {service.Url}/x", body);
         Assert.Contains("<div proxy-settings-panel></div>", body);
         Assert.Contains("/proxy-settings-panel/main.js", body);
@@ -125,6 +125,7 @@ public class ProxyTests
         {
             app.MapGet("/page", () => Results.Content("<html><head><title>t</title></head><body><p>page</p></body></html>", "text/html"));
             app.MapGet("/other", () => "from other");
+            app.MapGet("/echo", (HttpContext c) => string.Join("|", c.Request.Query["q"]));
             app.MapGet("/a.json", () => Results.Content("""{"a":1,"nested":{"x":1,"y":1}}""", "application/json"));
         });
         var overrides = """
@@ -134,7 +135,7 @@ public class ProxyTests
               {id: url, path: /url, type: URL, value: 'URL_OTHER'},
               {id: inject, path: /page, type: INJECT, data: [{type: head-end, value: '<script>s</script>'}, {type: body-start, value: '<b>top</b>'}, {type: end, value: '<!--end-->'}, {type: HEADER, value: 'X-Injected: yes'}]},
               {id: json, path: /merged.json, type: MERGE, value: JSON, data: [{type: URL, value: /a.json}, {type: FILE, value: b.json}, {type: CONTENT, value: '{"nested":{"y":3},"c":[1]}'}]},
-              {id: text, path: /merged.txt, type: MERGE, value: TEXT, data: [{type: CONTENT, value: one}, {type: FILE, value: b.json}]}
+              {id: text, path: /merged.txt, type: MERGE, value: TEXT, data: [{type: CONTENT, value: one}, {type: FILE, value: b.json}, {type: URL, value: '/echo?$targetQueryParams'}]}
             ]
             """.Replace("URL_OTHER", remote.Url + "other");
         using var service = ServiceProcess.StartService(remote.Configuration(overrides));
@@ -159,7 +160,7 @@ public class ProxyTests
 
         var merged = System.Text.Json.Nodes.JsonNode.Parse(await service.Client.GetStringAsync("/merged.json"))!;
         Assert.Equal("""{"a":1,"nested":{"x":2,"y":3},"b":2,"c":[1]}""", merged.ToJsonString());
-        Assert.Equal("one\n{\"b\":2,\"nested\":{\"x\":2}}", await service.Client.GetStringAsync("/merged.txt"));
+        Assert.Equal("one\n{\"b\":2,\"nested\":{\"x\":2}}\na&b|c", await service.Client.GetStringAsync("/merged.txt?q=a%26b&q=c"));
     }
 
     [Fact]

@@ -2,6 +2,8 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 
 namespace Tests;
 
@@ -108,15 +110,17 @@ public class WebSocketTests
     [Fact]
     public async Task ChangedOverrideFileIsToldToWatchingClientsAfterReconnect()
     {
-        using var remote = new RemoteApp(_ => { });
+        var failing = false;
+        using var remote = new RemoteApp(app => app.MapGet("/remote.js", () => failing ? Results.StatusCode(500) : Results.Text("r1")));
         using var service = ServiceProcess.StartService(remote.Configuration(
-            "[{id: js, path: /app.js, type: FILE, value: '${SOURCE_ROOT}/app.js'}, {id: other, path: /other.js, type: FILE, value: '${SOURCE_ROOT}/other.js'}]"));
+            $"[{{id: js, path: /app.js, type: FILE, value: '${{SOURCE_ROOT}}/app.js'}}, {{id: other, path: /lib/app.js, type: FILE, value: '${{SOURCE_ROOT}}/other.js'}}, {{id: remote, path: /remote.js, type: URL, value: '{remote.Url}remote.js'}}]"));
         service.WriteFile("app.js", "v1");
         service.WriteFile("other.js", "v1");
         var url = $"{service.Url}/app.js";
-        var otherUrl = $"{service.Url}/other.js";
+        var otherUrl = $"{service.Url}/lib/app.js";
+        Assert.Equal("v1", await service.Client.GetStringAsync("/lib/app.js"));
         Assert.Equal("v1", await service.Client.GetStringAsync("/app.js"));
-        Assert.Equal("v1", await service.Client.GetStringAsync("/other.js"));
+        Assert.Equal("r1", await service.Client.GetStringAsync("/remote.js"));
 
         using (var client = await Client.Connect(service))
         {
@@ -143,5 +147,16 @@ public class WebSocketTests
 
         Assert.Contains(url, (await first.Receive(UrlsContentChanged)).AsArray().Select(u => (string)u!));
         Assert.Contains(otherUrl, (await second.Receive(UrlsContentChanged)).AsArray().Select(u => (string)u!));
+
+        // A fetch that fails for a while is no change
+        using var third = await Client.Connect(service);
+        await third.Send(UpdateScriptList, new[] { $"{service.Url}/remote.js" });
+        await Task.Delay(3000);
+        var change = third.Receive(UrlsContentChanged);
+        failing = true;
+        await Task.Delay(2500);
+        failing = false;
+        await Task.Delay(2500);
+        Assert.False(change.IsCompleted);
     }
 }

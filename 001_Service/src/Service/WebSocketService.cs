@@ -25,21 +25,31 @@ namespace App.Service
         {
             _fileSystemService = fileSystemService;
             _processManager = processManager;
-            Connections.Add(this);
+            // Connections come and go on request threads while the watcher copies the list
+            lock (Connections)
+            {
+                Connections.Add(this);
+            }
         }
 
         ~WebSocketService()
         {
-            var index = Connections.IndexOf(this);
-            if (index != -1)
+            lock (Connections)
             {
-                Connections.RemoveAt(index);
+                var index = Connections.IndexOf(this);
+                if (index != -1)
+                {
+                    Connections.RemoveAt(index);
+                }
             }
         }
 
         public static List<WebSocketService> GetConnections()
         {
-            return Connections.ToList();
+            lock (Connections)
+            {
+                return Connections.ToList();
+            }
         }
         
         public static MessageModel EmitUrlsContentChange(IEnumerable<string> urls)
@@ -118,10 +128,13 @@ namespace App.Service
         public async Task Disconnecting(HttpContext context)
         {
             Event -= HandleEvent;
-            int index = Connections.IndexOf(this);
-            if (index >= 0)
+            lock (Connections)
             {
-                Connections.RemoveAt(index);
+                int index = Connections.IndexOf(this);
+                if (index >= 0)
+                {
+                    Connections.RemoveAt(index);
+                }
             }
             Console.WriteLine($"Disconnected from WebSocket connection: {context.Connection.Id}");
         }

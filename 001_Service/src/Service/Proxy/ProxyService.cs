@@ -1205,7 +1205,7 @@ namespace App.Service.Proxy
                                 value = value.Replace("$targetUrl", Params.Url);
                                 if (requestedPath.QueryParams != null)
                                 {
-                                    var tmp = requestedPath.QueryParams.Select(qp => $"{qp.Key}={qp.Value}");
+                                    var tmp = requestedPath.QueryParams.SelectMany(qp => qp.Value.Select(v => $"{Uri.EscapeDataString(qp.Key)}={Uri.EscapeDataString(v!)}"));
                                     value = value.Replace("$targetQueryParams", string.Join("&", tmp));
                                 }
 

@@ -101,7 +101,7 @@ public class ProcessManager
             RedirectStandardInput = true,
         };
 
-        var process = new Process { StartInfo = startInfo };
+        var process = new Process { StartInfo = startInfo, EnableRaisingEvents = true };
         var outputCache = new AppOutputCache();
 
         // Handle output
@@ -137,6 +137,9 @@ public class ProcessManager
                 }
             }
         };
+
+        // An app that ends on its own leaves no output cache behind, as a stopped one does
+        process.Exited += (sender, e) => _appOutputCaches.TryRemove(process.Id, out _);
 
         // Try to start the process
         try

@@ -23,20 +23,24 @@ namespace App.Service.Watcher
                 url = url.Substring(0, parametersIndex);
             }
 
-            var urlIndex = LocalUrls.FindIndex(localUrl => localUrl.Contains(url));
+            // Request threads register while the update loop copies the list
+            lock (LocalUrls)
+            {
+                var urlIndex = LocalUrls.FindIndex(localUrl => localUrl == url);
 
-            if (urlIndex > -1)
-            {
-                if (!isLocal)
+                if (urlIndex > -1)
                 {
-                    LocalUrls.RemoveAt(urlIndex);
+                    if (!isLocal)
+                    {
+                        LocalUrls.RemoveAt(urlIndex);
+                    }
                 }
-            }
-            else
-            {
-                if (isLocal)
+                else
                 {
-                    LocalUrls.Add(url);
+                    if (isLocal)
+                    {
+                        LocalUrls.Add(url);
+                    }
                 }
             }
         }
@@ -57,9 +61,13 @@ namespace App.Service.Watcher
                 .Distinct()
                 .ToList();
 
-            var taskList = new List<Task<(string Url, string ContentHash, double LoadTime)>>();
+            var taskList = new List<Task<(string Url, string? ContentHash, double LoadTime)>>();
 
-            var localUrlsCopy = LocalUrls.ToList();
+            List<string> localUrlsCopy;
+            lock (LocalUrls)
+            {
+                localUrlsCopy = LocalUrls.ToList();
+            }
 
             foreach (var url in requestedUrls)
             {
@@ -68,7 +76,7 @@ namespace App.Service.Watcher
                     taskList.Add(Task.Run(async () =>
                     {
                         var (content, loadTime) = await GetContent(url);
-                        string contentHash = GetContentHash(content);
+                        string? contentHash = content == null ? null : GetContentHash(content);
                         return (url, contentHash, loadTime);
                     }));
                 }
@@ -78,6 +86,12 @@ namespace App.Service.Watcher
 
             foreach (var result in await Task.WhenAll(taskList.ToArray()))
             {
+                // A failed fetch tells nothing of the content: its last hash stays
+                if (result.ContentHash == null)
+                {
+                    continue;
+                }
+
                 if (UrlContentHash.ContainsKey(result.Url))
                 {
                     if (UrlContentHash[result.Url] != result.ContentHash)
@@ -101,7 +115,7 @@ namespace App.Service.Watcher
 
         }
 
-        private static async Task<(string Content, double LoadTimeMs)> GetContent(string url)
+        private static async Task<(string? Content, double LoadTimeMs)> GetContent(string url)
         {
             using (var client = new HttpClient(new HttpClientHandler()))
             {
@@ -143,7 +157,7 @@ namespace App.Service.Watcher
                             return existingList;
                         }
                     );
-                    return (string.Empty, 99999);
+                    return (null, 99999);
                 }
             }
         }

@@ -1,6 +1,7 @@
 using App.Core.Attributes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Primitives;
+using System.Net;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
@@ -32,7 +33,7 @@ namespace App.Model.Proxy
                 var queryParams = query.Split("&");
                 foreach (var q in queryParams)
                 {
-                    var keyValue = q.Split("=", 2);
+                    var keyValue = q.Split("=", 2).Select(WebUtility.UrlDecode).ToArray();
                     if (keyValue.Length >= 2)
                     {
                         dict[keyValue[0]] = StringValues.Concat(dict.GetValueOrDefault(keyValue[0]), keyValue[1]);
@@ -66,7 +67,7 @@ namespace App.Model.Proxy
             {
                 foreach (var param in QueryParams)
                 {
-                    queryString.AddRange(param.Value.Select(value => $"{param.Key}={value}"));
+                    queryString.AddRange(param.Value.Select(value => $"{Uri.EscapeDataString(param.Key)}={Uri.EscapeDataString(value!)}"));
                 }
             }
 
